@@ -49,7 +49,7 @@ namespace HomeBubble
         {
             BubbleMap.Destroy();
             // Null-conditional because Awake may have thrown before the Harmony instance existed.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
 
         private void RegisterPrefabs()

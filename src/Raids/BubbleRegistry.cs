@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using HomeBubble.Bubble;
+using HomeBubble.Prefabs;
 using UnityEngine;
 
 namespace HomeBubble.Raids
