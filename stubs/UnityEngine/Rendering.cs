@@ -311,6 +311,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
+        [SerializeField]
         private Material[] _materials = Array.Empty<Material>();
         private bool _instanced;
 
