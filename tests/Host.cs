@@ -37,6 +37,47 @@ namespace HomeBubble.Tests
 
         public static void Frames(float seconds) => PlayerLoop.RunSeconds(seconds);
 
+        /// <summary>A piece built at the point, as the game places it.</summary>
+        public static GameObject Build(string prefab, Vector3 position) =>
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity);
+
+        /// <summary>The four stations the bubble needs, around the point.</summary>
+        public static void BuildStations(Vector3 around)
+        {
+            Build("piece_workbench", around + new Vector3(3f, 0f, 0f));
+            Build("forge", around + new Vector3(-3f, 0f, 0f));
+            Build("piece_stonecutter", around + new Vector3(0f, 0f, 3f));
+            Build("piece_artisanstation", around + new Vector3(0f, 0f, -3f));
+        }
+
+        /// <summary>The player picks the bubble from the Hammer, the ghost follows for a frame, and a click places it.</summary>
+        public bool PlaceBubble()
+        {
+            Player.SetSelectedPiece(ZNetScene.instance.GetPrefab("HB_HomeBubble").GetComponent<Piece>());
+            PlayerLoop.RunFrame();
+            return Player.TryPlacePiece(Player.m_selectedPiece);
+        }
+
+        /// <summary>Stations, then a bubble placed among them, fuelled and run for a second; the player stands at the centre.</summary>
+        public HomeBubble.Bubble.HomeBubbleZone Bubble(Vector3 at, int bones = 10)
+        {
+            Player.transform.position = at - Player.transform.forward * Player.m_placeDistance;
+            BuildStations(at);
+            PlaceBubble();
+            Player.SetSelectedPiece(null);
+            PlayerLoop.RunFrame();
+            HomeBubble.Bubble.HomeBubbleZone zone = HomeBubble.Bubble.HomeBubbleZone.Instances[^1];
+            Switch fuel = zone.GetComponentInChildren<ShieldGenerator>().m_addFuelSwitch;
+            for (int i = 0; i < bones; i++)
+            {
+                fuel.Interact(Player, false, false);
+            }
+
+            Player.transform.position = at;
+            Frames(1.1f);
+            return zone;
+        }
+
         public void Dispose()
         {
             UnityEngine.Object.DestroyImmediate(Plugin.gameObject);

@@ -166,7 +166,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsInitOnly || field.IsNotSerialized ||
+                    if (field.IsInitOnly || (field.Attributes & FieldAttributes.NotSerialized) != 0 ||
                         (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null))
                     {
                         continue;
@@ -218,7 +218,7 @@ namespace UnityEngine
             }
 
             Type type = value.GetType();
-            if (type.IsClass && type.IsSerializable && !type.IsGenericType)
+            if (type.IsClass && (type.Attributes & TypeAttributes.Serializable) != 0 && !type.IsGenericType)
             {
                 object copy = RuntimeHelpers.GetUninitializedObject(type);
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))

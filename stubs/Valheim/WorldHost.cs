@@ -95,5 +95,6 @@ public static class WorldHost
         ["msg_donthaveany"] = "You don't have any",
         ["msg_added"] = "Added",
         ["msg_privatezone"] = "This area is private",
+        ["item_bonefragments"] = "Bone fragments",
     };
 }
