@@ -65,9 +65,7 @@ namespace HomeBubble.Tests
             BuildStations(at);
             PlaceBubble();
             Player.SetSelectedPiece(null);
-            PlayerLoop.RunFrame();
-            HomeBubble.Bubble.HomeBubbleZone zone = HomeBubble.Bubble.HomeBubbleZone.Instances[^1];
-            Switch fuel = zone.GetComponentInChildren<ShieldGenerator>().m_addFuelSwitch;
+            Switch fuel = ShieldGenerator.s_shields[^1].m_addFuelSwitch;
             for (int i = 0; i < bones; i++)
             {
                 fuel.Interact(Player, false, false);
@@ -75,7 +73,7 @@ namespace HomeBubble.Tests
 
             Player.transform.position = at;
             Frames(1.1f);
-            return zone;
+            return HomeBubble.Bubble.HomeBubbleZone.Instances[^1];
         }
 
         public void Dispose()
