@@ -26,6 +26,7 @@ public class BaseAI : MonoBehaviour
     public bool m_isTakingOff;
 
     private bool _alerted;
+    private Vector3 _move;
 
     protected virtual void Awake()
     {
@@ -45,6 +46,9 @@ public class BaseAI : MonoBehaviour
         if (m_nview != null && m_nview.IsOwner() && !m_character.IsDead())
         {
             UpdateAI(Time.fixedDeltaTime);
+            // The creature walks where the update's last MoveTo, Flee or StopMoving sent it, as the game's move direction does.
+            transform.position += _move;
+            _move = Vector3.zero;
         }
     }
 
@@ -97,7 +101,7 @@ public class BaseAI : MonoBehaviour
         return health >= item.m_shared.m_aiMinHealthPercentage && health <= item.m_shared.m_aiMaxHealthPercentage;
     }
 
-    /// <summary>Steps towards the point on the ground; true once within dist of it.</summary>
+    /// <summary>Sets this update's step towards the point on the ground; true once within dist of it.</summary>
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         Vector3 offset = point - transform.position;
@@ -110,7 +114,7 @@ public class BaseAI : MonoBehaviour
 
         LookAt(point);
         float step = Mathf.Min((run ? m_runSpeed : m_walkSpeed) * dt, offset.magnitude);
-        transform.position += offset.normalized * step;
+        _move = offset.normalized * step;
         return offset.magnitude - step <= dist;
     }
 
@@ -129,6 +133,7 @@ public class BaseAI : MonoBehaviour
 
     public void StopMoving()
     {
+        _move = Vector3.zero;
     }
 
     public void LookAt(Vector3 point)
