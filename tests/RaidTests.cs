@@ -81,7 +81,7 @@ namespace HomeBubble.Tests
         {
             using var host = new Host(Quick);
             HeldOff(host);
-            Events.m_events[0].m_duration = 5f;
+            Events.m_events[0].m_duration = 10f;
             int log = ManualLogSource.Lines.Count;
             host.Player.transform.position = Away;
             Host.Frames(9f);
