@@ -195,6 +195,7 @@ public sealed class ZSFX : MonoBehaviour
 public static class ShaderProps
 {
     public static readonly int _Color = Shader.PropertyToID("_Color");
+    public static readonly int _EmissionColor = Shader.PropertyToID("_EmissionColor");
 }
 
 /// <summary>Per-object material property blocks, applied to the renderers under the object.</summary>
@@ -444,6 +445,7 @@ public sealed class ShieldGenerator : MonoBehaviour
     public float m_lastHitTime = float.NegativeInfinity;
 
     private ZNetView _nview;
+    private readonly MaterialPropertyBlock _glow = new MaterialPropertyBlock();
 
     private void Awake()
     {
@@ -516,7 +518,7 @@ public sealed class ShieldGenerator : MonoBehaviour
         return Localization.instance.Localize(m_name + " ( " + fuel + "/" + max + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_shieldgenerator_add");
     }
 
-    /// <summary>Sizes the dome by fuel between the min and max radius (none when empty), runs the low-fuel loop, and hands the dome to the image effect.</summary>
+    /// <summary>Sizes the dome by fuel between the min and max radius (none when empty), lights the glow, runs the low-fuel loop, and hands the dome to the image effect.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateShield()
     {
@@ -531,6 +533,16 @@ public sealed class ShieldGenerator : MonoBehaviour
 
         m_enabledObject?.SetActive(powered);
         m_disabledObject?.SetActive(!powered);
+        if (m_enabledObject != null)
+        {
+            // The lit part glows by the fuel, through a block of its own that replaces any other on its renderers.
+            _glow.SetColor(ShaderProps._EmissionColor, new Color(ratio, ratio, ratio));
+            foreach (Renderer renderer in m_enabledObject.GetComponentsInChildren<Renderer>(true))
+            {
+                renderer.SetPropertyBlock(_glow);
+            }
+        }
+
         Character.SetupContinuousEffect(transform, transform.position, powered && ratio < m_shieldLowLoopFuelStart, m_shieldLowLoop, ref m_lowLoopInstances);
         if (m_shieldDome != null)
         {

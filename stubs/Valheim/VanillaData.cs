@@ -131,7 +131,7 @@ internal static class VanillaData
         dome.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
         generator.m_shieldDome = dome;
 
-        generator.m_enabledObject = Child(go, "enabled", typeof(Light), typeof(AudioSource), typeof(ParticleSystem));
+        generator.m_enabledObject = Child(go, "enabled", typeof(MeshRenderer), typeof(Light), typeof(AudioSource), typeof(ParticleSystem));
         generator.m_disabledObject = Child(go, "disabled", typeof(Light));
         generator.m_disabledObject.SetActive(false);
 
