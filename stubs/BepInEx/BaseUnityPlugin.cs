@@ -34,12 +34,7 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -40,12 +40,7 @@ namespace Jotunn.Utils
     {
         public NetworkCompatibility(CompatibilityLevel enforceMod, VersionStrictness enforceVersion)
         {
-            EnforceModOnClients = enforceMod;
-            EnforceSameVersion = enforceVersion;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
 
@@ -76,14 +71,12 @@ namespace Jotunn.Entities
         public CustomPiece(UnityEngine.GameObject piecePrefab, bool fixReference, Configs.PieceConfig pieceConfig)
         {
             PiecePrefab = piecePrefab;
-            FixReference = fixReference;
             Config = pieceConfig;
             Piece = piecePrefab.GetComponent<Piece>();
         }
 
         public UnityEngine.GameObject PiecePrefab { get; }
         public Piece Piece { get; }
-        public bool FixReference { get; }
         public Configs.PieceConfig Config { get; }
     }
 

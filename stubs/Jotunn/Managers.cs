@@ -91,8 +91,7 @@ namespace Jotunn.Managers
         /// <summary>Registers the command with the game's console, which then runs it by name.</summary>
         public void AddConsoleCommand(ConsoleCommand command)
         {
-            new Terminal.ConsoleCommand(command.Name, command.Help, (args, context) => command.Run(args, context),
-                command.IsCheat, command.CommandOptionList);
+            new Terminal.ConsoleCommand(command.Name, (args, context) => command.Run(args, context), command.CommandOptionList);
         }
     }
 

@@ -73,8 +73,6 @@ namespace UnityEngine
             get => m_Enabled;
             set => m_Enabled = value;
         }
-
-        public bool isActiveAndEnabled => m_Enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -132,11 +130,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time)
         {
             PlayerLoop.Invokes.Add((this, methodName, Time.time + time));
-        }
-
-        public void CancelInvoke(string methodName)
-        {
-            PlayerLoop.Invokes.RemoveAll(entry => entry.Target == this && entry.Method == methodName);
         }
     }
 }

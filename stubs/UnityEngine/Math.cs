@@ -77,13 +77,6 @@ namespace UnityEngine
 
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
 
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 offset = target - current;
-            float distance = offset.magnitude;
-            return distance <= maxDistanceDelta || distance == 0f ? target : current + offset / distance * maxDistanceDelta;
-        }
-
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -141,14 +134,6 @@ namespace UnityEngine
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
-
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            Vector3 n = axis.normalized;
-            float half = angle * Mathf.Deg2Rad * 0.5f;
-            float s = (float)Math.Sin(half);
-            return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
-        }
 
         /// <summary>The rotation whose forward is the given direction and whose up is as near world up as it can be.</summary>
         public static Quaternion LookRotation(Vector3 forward)
@@ -223,7 +208,6 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
 
@@ -297,7 +281,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
 
         public static float Sin(float f) => (float)Math.Sin(f);
@@ -311,7 +294,6 @@ namespace UnityEngine
         public static int Max(int a, int b) => a > b ? a : b;
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
@@ -348,8 +330,6 @@ namespace UnityEngine
             this.center = center;
             extents = size * 0.5f;
         }
-
-        public Vector3 size => extents * 2f;
     }
 
     public struct Rect

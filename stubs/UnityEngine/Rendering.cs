@@ -399,7 +399,6 @@ namespace UnityEngine
 
     public sealed class Light : Behaviour
     {
-        public float intensity = 1f;
     }
 
     public sealed class AudioSource : Behaviour

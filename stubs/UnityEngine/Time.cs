@@ -8,7 +8,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Random
@@ -47,7 +46,6 @@ namespace UnityEngine
             Time.deltaTime = step;
             Time.fixedDeltaTime = step;
             Time.time += step;
-            Time.frameCount++;
 
             foreach (MonoBehaviour behaviour in Running())
             {

@@ -14,7 +14,6 @@ public class BaseAI : MonoBehaviour
 
     public float m_walkSpeed = 2f;
     public float m_runSpeed = 6f;
-    public float m_turnSpeed = 300f;
 
     [NonSerialized]
     public ZNetView m_nview;

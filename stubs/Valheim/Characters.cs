@@ -81,7 +81,6 @@ public class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
             public ItemType m_itemType = ItemType.Material;
-            public int m_maxStackSize = 1;
             public HitData.DamageTypes m_damages;
             public Attack m_attack = new Attack();
             public float m_aiAttackRange = 2f;
@@ -97,7 +96,6 @@ public class ItemDrop : MonoBehaviour
 
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
-        public GameObject m_dropPrefab;
 
         [NonSerialized]
         public float m_lastAttackTime = float.NegativeInfinity;
@@ -175,8 +173,6 @@ public class StatusEffect
     }
 
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
-
-    public float GetRemaningTime() => m_ttl - m_time;
 }
 
 public class SE_Rested : StatusEffect
@@ -206,8 +202,6 @@ public sealed class SEMan
         m_statusEffects.Add(effect);
         return effect;
     }
-
-    public StatusEffect GetStatusEffect(string name) => m_statusEffects.Find(effect => effect.m_name == name);
 
     public void Update(float dt)
     {
@@ -287,8 +281,6 @@ public class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
 
     public int GetLevel() => m_level;
-
-    public float GetHealth() => _hp;
 
     public float GetHealthPercentage() => _hp / m_health;
 
@@ -525,8 +517,6 @@ public sealed class Player : Humanoid
     [NonSerialized]
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     [NonSerialized]
-    public bool m_placementGhostValid;
-    [NonSerialized]
     public Piece m_selectedPiece;
     [NonSerialized]
     public List<Food> m_foods = new List<Food>();
@@ -597,7 +587,6 @@ public sealed class Player : Humanoid
     /// <summary>An invalid ghost is drawn red.</summary>
     public void SetPlacementGhostValid(bool valid)
     {
-        m_placementGhostValid = valid;
         if (valid)
         {
             MaterialMan.instance.ResetValue(m_placementGhost, ShaderProps._Color);

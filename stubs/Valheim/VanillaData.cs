@@ -67,8 +67,6 @@ internal static class VanillaData
         ItemDrop item = Prefab(name, typeof(ItemDrop)).GetComponent<ItemDrop>();
         item.m_itemData.m_shared.m_name = label;
         item.m_itemData.m_shared.m_itemType = type;
-        item.m_itemData.m_shared.m_maxStackSize = 50;
-        item.m_itemData.m_dropPrefab = item.gameObject;
         return item;
     }
 

@@ -401,20 +401,14 @@ public class Terminal : MonoBehaviour
 {
     public sealed class ConsoleCommand
     {
-        public ConsoleCommand(string command, string description, Action<string[], Terminal> action, bool isCheat, Func<List<string>> optionsFetcher)
+        public ConsoleCommand(string command, Action<string[], Terminal> action, Func<List<string>> optionsFetcher)
         {
-            Command = command;
-            Description = description;
             Action = action;
-            IsCheat = isCheat;
             OptionsFetcher = optionsFetcher;
             commands[command] = this;
         }
 
-        public string Command { get; }
-        public string Description { get; }
         public Action<string[], Terminal> Action { get; }
-        public bool IsCheat { get; }
         public Func<List<string>> OptionsFetcher { get; }
     }
 
