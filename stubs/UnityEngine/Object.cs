@@ -93,16 +93,7 @@ namespace UnityEngine
 
         private static Object Copy(Object original, Transform parent, Vector3? position, Quaternion? rotation)
         {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                // A plain asset (mesh, material, texture) is copied field by field.
-                Object asset = (Object)RuntimeHelpers.GetUninitializedObject(original.GetType());
-                CopyFields(original, asset, new Dictionary<Object, Object>());
-                asset.name = original.name + "(Clone)";
-                return asset;
-            }
-
+            GameObject source = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
             GameObject copy = CopyHierarchy(source, map);
             foreach (KeyValuePair<Object, Object> pair in map)
