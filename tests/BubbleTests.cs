@@ -13,8 +13,6 @@ namespace HomeBubble.Tests
 
         private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 
-        private static ShieldGenerator Generator(HomeBubbleZone zone) => zone.GetComponentInChildren<ShieldGenerator>();
-
         private static string LastMessage(MessageHud.MessageType type) => MessageHud.Shown.Last(m => m.Type == type).Text;
 
         [Fact]
@@ -71,13 +69,13 @@ namespace HomeBubble.Tests
             other.GetComponent<WearNTear>().Remove();
             Host.Frames(6f);
             Assert.Equal(1, Zdo(zone).GetInt("HB_broken"));
-            Assert.Equal(0.2f, Generator(zone).m_radius, 3);
+            Assert.Equal(0.2f, Host.Generator(zone).m_radius, 3);
             string fell = "The bubble is down because its Workbench was destroyed. Rebuild it nearby to bring the bubble back.";
-            float fuel = Generator(zone).GetFuel();
-            Assert.False(Generator(zone).m_addFuelSwitch.Interact(host.Player, false, false));
-            Assert.Equal(fuel, Generator(zone).GetFuel());
+            float fuel = Host.Generator(zone).GetFuel();
+            Assert.False(Host.Generator(zone).m_addFuelSwitch.Interact(host.Player, false, false));
+            Assert.Equal(fuel, Host.Generator(zone).GetFuel());
             Assert.Equal(fell, LastMessage(MessageHud.MessageType.Center));
-            Assert.Equal("Home Bubble\n<color=red>" + fell + "</color>", Generator(zone).m_addFuelSwitch.GetHoverText());
+            Assert.Equal("Home Bubble\n<color=red>" + fell + "</color>", Host.Generator(zone).m_addFuelSwitch.GetHoverText());
 
             // A new workbench in reach brings it back.
             Host.Build("piece_workbench", Here + new Vector3(0f, 0f, -6f));
@@ -92,7 +90,7 @@ namespace HomeBubble.Tests
         {
             using var host = new Host();
             HomeBubbleZone zone = host.Bubble(Here);
-            ShieldGenerator generator = Generator(zone);
+            ShieldGenerator generator = Host.Generator(zone);
             Assert.Equal(24f, generator.m_radius, 3);
 
             // Two workbench extensions of the seven the four stations can take; the same kind twice counts once.
@@ -119,7 +117,7 @@ namespace HomeBubble.Tests
         {
             using var host = new Host("[Bubble]\nMaxFuel = 3\nMinutesPerBone = 1\n");
             HomeBubbleZone zone = host.Bubble(Here, bones: 5);
-            ShieldGenerator generator = Generator(zone);
+            ShieldGenerator generator = Host.Generator(zone);
             Assert.Equal(3f, generator.GetFuel());
             Assert.Equal(47, host.Player.GetInventory().CountItems("$item_bonefragments"));
             Assert.Equal("The bubble is low on bones: 3 left", LastMessage(MessageHud.MessageType.TopLeft));
@@ -143,7 +141,7 @@ namespace HomeBubble.Tests
             int shown = MessageHud.Shown.Count;
             HomeBubbleZone zone = host.Bubble(Here, bones: 2);
             PlayerLoop.RunSeconds(70f, 0.1f);
-            Assert.Equal(2f, Generator(zone).GetFuel());
+            Assert.Equal(2f, Host.Generator(zone).GetFuel());
             Assert.DoesNotContain(MessageHud.Shown.Skip(shown), m => m.Type == MessageHud.MessageType.TopLeft);
         }
 
@@ -152,7 +150,7 @@ namespace HomeBubble.Tests
         {
             using var host = new Host();
             HomeBubbleZone zone = host.Bubble(Here);
-            ShieldGenerator generator = Generator(zone);
+            ShieldGenerator generator = Host.Generator(zone);
             Switch fuel = generator.m_addFuelSwitch;
             string hint = "\n[<color=yellow><b>Shift + E</b></color>] ";
             Assert.EndsWith(hint + "Turn off\nDamage resistance: 0% (0 upgrades)", fuel.GetHoverText());
@@ -189,11 +187,11 @@ namespace HomeBubble.Tests
             using var host = new Host("[Monsters]\nResistPerUpgrade = 0\n");
             HomeBubbleZone zone = host.Bubble(Here);
             Host.Build("guard_stone", Here + new Vector3(0f, 0f, 5f));
-            Assert.False(Generator(zone).m_addFuelSwitch.Interact(host.Player, false, true));
+            Assert.False(Host.Generator(zone).m_addFuelSwitch.Interact(host.Player, false, true));
             Host.Frames(1.1f);
             Assert.False(Zdo(zone).GetBool("HB_off"));
-            Assert.Equal(10f, Generator(zone).GetFuel());
-            Assert.EndsWith("] Turn off", Generator(zone).m_addFuelSwitch.GetHoverText());
+            Assert.Equal(10f, Host.Generator(zone).GetFuel());
+            Assert.EndsWith("] Turn off", Host.Generator(zone).m_addFuelSwitch.GetHoverText());
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Bootstrap;
 using HomeBubble;
 using UnityEngine;
@@ -36,6 +37,12 @@ namespace HomeBubble.Tests
         }
 
         public static void Frames(float seconds) => PlayerLoop.RunSeconds(seconds);
+
+        /// <summary>How many log lines since the given count contain the text.</summary>
+        public static int Logged(int from, string text) =>
+            BepInEx.Logging.ManualLogSource.Lines.Skip(from).Count(line => line.Text.Contains(text));
+
+        public static ShieldGenerator Generator(Component zone) => zone.GetComponentInChildren<ShieldGenerator>();
 
         /// <summary>A piece built at the point, as the game places it.</summary>
         public static GameObject Build(string prefab, Vector3 position) =>

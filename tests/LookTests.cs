@@ -13,8 +13,6 @@ namespace HomeBubble.Tests
 
         private static Transform Field(Component zone) => zone.transform.Find("HB_ForceField");
 
-        private static ShieldGenerator Shield(Component zone) => zone.GetComponentInChildren<ShieldGenerator>();
-
         private static Mesh FieldMesh(Component zone) => Field(zone).GetComponent<MeshFilter>().sharedMesh;
 
         [Fact]
@@ -23,7 +21,7 @@ namespace HomeBubble.Tests
             using var host = new Host("[Bubble]\nMaxFuel = 10\n");
             HomeBubbleZone zone = host.Bubble(Vector3.zero);
             Transform field = Field(zone);
-            ShieldGenerator shield = Shield(zone);
+            ShieldGenerator shield = Host.Generator(zone);
             Assert.Equal(shield.m_shieldDome.transform.position, field.position);
             // The trader's sphere has a radius of 0.5, the dome one of 24 m.
             Assert.Equal(48f, field.localScale.x, 4);
@@ -54,7 +52,7 @@ namespace HomeBubble.Tests
             using var host = new Host();
             HomeBubbleZone zone = host.Bubble(Vector3.zero);
             GameObject field = Field(zone).gameObject;
-            Switch fuel = Shield(zone).m_addFuelSwitch;
+            Switch fuel = Host.Generator(zone).m_addFuelSwitch;
             fuel.Interact(host.Player, false, true);
             Host.Frames(0.1f);
             Assert.False(field.activeSelf);
@@ -62,7 +60,7 @@ namespace HomeBubble.Tests
             Host.Frames(0.1f);
             Assert.True(field.activeSelf);
 
-            Shield(zone).SetFuel(0f);
+            Host.Generator(zone).SetFuel(0f);
             Host.Frames(0.1f);
             Assert.False(field.activeSelf);
             fuel.Interact(host.Player, false, false);
@@ -131,7 +129,7 @@ namespace HomeBubble.Tests
             using var host = new Host("[Sound]\nVolume = 0.7\n");
             // 10 bones of 100: the low-fuel loop plays under the bubble.
             HomeBubbleZone zone = host.Bubble(Vector3.zero);
-            ShieldGenerator shield = Shield(zone);
+            ShieldGenerator shield = Host.Generator(zone);
             zone.GetComponent<WearNTear>().Highlight();
             Host.Frames(0.1f);
             Assert.True(shield.m_enabledObject.GetComponent<Renderer>().PropertyBlock.Colors.ContainsKey(ShaderProps._Color));
@@ -150,7 +148,7 @@ namespace HomeBubble.Tests
         {
             using var host = new Host();
             HomeBubbleZone zone = host.Bubble(Vector3.zero);
-            ShieldGenerator shield = Shield(zone);
+            ShieldGenerator shield = Host.Generator(zone);
             if (off)
             {
                 shield.m_addFuelSwitch.Interact(host.Player, false, true);

@@ -29,7 +29,6 @@ namespace HomeBubble.Tests
             return ai;
         }
 
-        private static int Logged(int from, string text) => ManualLogSource.Lines.Skip(from).Count(line => line.Text.Contains(text));
 
         [Fact]
         public void AMonsterDoesNotFollowAPlayerIntoABubble()
@@ -44,7 +43,7 @@ namespace HomeBubble.Tests
             // It holds back 15 m from the dome, facing the player, and starts no siege: the player was inside already.
             Assert.InRange(Utils.DistanceXZ(goblin.transform.position, zone.Centre), 38f, 39f);
             Assert.True(goblin.IsLookingAt(Vector3.zero, 1f, false));
-            Assert.Equal(0, Logged(log, "attacks the bubble"));
+            Assert.Equal(0, Host.Logged(log, "attacks the bubble"));
         }
 
         [Theory]
@@ -86,8 +85,8 @@ namespace HomeBubble.Tests
             host.Player.transform.position = Vector3.zero;
             Host.Frames(5f);
 
-            Assert.Equal(1, Logged(log, "$enemy_goblin attacks the bubble, standing 1.3 m out"));
-            Assert.Equal(1, Logged(log, "$enemy_goblinarcher attacks the bubble, standing 18.0 m out"));
+            Assert.Equal(1, Host.Logged(log, "$enemy_goblin attacks the bubble, standing 1.3 m out"));
+            Assert.Equal(1, Host.Logged(log, "$enemy_goblinarcher attacks the bubble, standing 18.0 m out"));
             Assert.InRange(Utils.DistanceXZ(goblin.transform.position, zone.Centre), 24.8f, 25.8f);
             Assert.InRange(Utils.DistanceXZ(archer.transform.position, zone.Centre), 41.5f, 42.5f);
             Assert.True(goblin.IsLookingAt(zone.Centre, 1f, false) && archer.IsLookingAt(zone.Centre, 1f, false));
@@ -113,7 +112,7 @@ namespace HomeBubble.Tests
             ai.SetAlerted(true);
             int log = ManualLogSource.Lines.Count;
             Host.Frames(0.02f);
-            Assert.Equal(starts ? 1 : 0, Logged(log, "attacks the bubble"));
+            Assert.Equal(starts ? 1 : 0, Host.Logged(log, "attacks the bubble"));
         }
 
         [Fact]
@@ -145,7 +144,7 @@ namespace HomeBubble.Tests
             Chase(host, 10f);
             Host.Frames(0.02f);
             Assert.Same(host.Player, brute.m_targetCreature);
-            Assert.Equal(1, Logged(log, "$enemy_goblinbrute attacks the bubble, standing 1.6 m out"));
+            Assert.Equal(1, Host.Logged(log, "$enemy_goblinbrute attacks the bubble, standing 1.6 m out"));
             Assert.Null(wolf.m_targetCreature);
             Assert.Null(far.m_targetCreature);
         }
@@ -177,7 +176,7 @@ namespace HomeBubble.Tests
             }
 
             Host.Frames(after);
-            Assert.Equal(givesUp ? 1 : 0, Logged(log, "stops attacking the bubble"));
+            Assert.Equal(givesUp ? 1 : 0, Host.Logged(log, "stops attacking the bubble"));
             Assert.Equal(!givesUp, goblin.IsAlerted());
             Assert.Equal(givesUp, goblin.m_targetCreature == null);
         }

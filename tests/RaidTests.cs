@@ -14,7 +14,6 @@ namespace HomeBubble.Tests
 
         private static RandEventSystem Events => RandEventSystem.instance;
 
-        private static int Logged(int from, string text) => ManualLogSource.Lines.Skip(from).Count(line => line.Text.Contains(text));
 
         /// <summary>A world set to try an event every 12 s with a sure chance, for one attempt by the game's FixedUpdate; then none.</summary>
         private static void Try()
@@ -52,13 +51,13 @@ namespace HomeBubble.Tests
             var zone = host.Bubble(Vector3.zero);
             if (switchedOff)
             {
-                zone.GetComponentInChildren<ShieldGenerator>().m_addFuelSwitch.Interact(host.Player, false, true);
+                Host.Generator(zone).m_addFuelSwitch.Interact(host.Player, false, true);
             }
 
             int log = ManualLogSource.Lines.Count;
             Try();
             Assert.Equal(started, Events.m_randomEvent?.m_name);
-            Assert.Equal(started == null ? 1 : 0, Logged(log, "held off the raid army_theelder"));
+            Assert.Equal(started == null ? 1 : 0, Host.Logged(log, "held off the raid army_theelder"));
 
             // The owed raid outlives the world: dropped, so no later test meets it.
             BubbleConfig.DeferRaids.Value = false;
@@ -73,7 +72,7 @@ namespace HomeBubble.Tests
             int log = ManualLogSource.Lines.Count;
             HeldOff(host);
             Assert.Equal(new Vector3(24f, 0f, 0f), Events.m_randomEvent?.m_pos);
-            Assert.Equal(0, Logged(log, "held off"));
+            Assert.Equal(0, Host.Logged(log, "held off"));
         }
 
         [Fact]
@@ -93,7 +92,7 @@ namespace HomeBubble.Tests
             // The raid ends and does not come back.
             Host.Frames(35f);
             Assert.Null(Events.m_randomEvent);
-            Assert.Equal(1, Logged(log, "Starting the raid army_theelder"));
+            Assert.Equal(1, Host.Logged(log, "Starting the raid army_theelder"));
         }
 
         [Theory]
@@ -125,7 +124,7 @@ namespace HomeBubble.Tests
             host.Player.transform.position = Away;
             Host.Frames(21f);
             Assert.Equal("wolves", Events.m_randomEvent?.m_name);
-            Assert.Equal(1, Logged(log, "held off the raid wolves"));
+            Assert.Equal(1, Host.Logged(log, "held off the raid wolves"));
         }
 
         [Fact]
@@ -163,7 +162,7 @@ namespace HomeBubble.Tests
             int log = ManualLogSource.Lines.Count;
             Host.Frames(30f);
             Assert.Null(Events.m_randomEvent);
-            Assert.Equal(1, Logged(log, "can't happen where they are"));
+            Assert.Equal(1, Host.Logged(log, "can't happen where they are"));
 
             ZNetPeer peer = Peer(new Vector3(-100f, 0f, 0f), "army_theelder");
             Host.Frames(21f);

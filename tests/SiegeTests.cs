@@ -38,7 +38,7 @@ namespace HomeBubble.Tests
 
             // All but the shaman, who carries no weapon for enemies, attack at once.
             Host.Frames(0.02f);
-            Assert.Equal(6, ManualLogSource.Lines.Skip(log).Count(line => line.Text.Contains("attacks the bubble")));
+            Assert.Equal(6, Host.Logged(log, "attacks the bubble"));
             Assert.Equal(new[] { "1", "2", "3", "4", "5" }, Terminal.commands["startsiege"].OptionsFetcher());
         }
 
