@@ -148,7 +148,7 @@ namespace HomeBubble.Tests
         [Fact]
         public void SwitchTurnsTheBubbleOffAndOn()
         {
-            using var host = new Host();
+            using var host = new Host("[Bubble]\nMinutesPerBone = 1\n");
             HomeBubbleZone zone = host.Bubble(Here);
             ShieldGenerator generator = Host.Generator(zone);
             Switch fuel = generator.m_addFuelSwitch;
@@ -179,6 +179,16 @@ namespace HomeBubble.Tests
             Assert.True(generator.m_enabledObject.activeSelf);
             Assert.All(zone.GetComponentsInChildren<Light>(), light => Assert.True(light.enabled));
             Assert.All(zone.GetComponentsInChildren<ParticleSystem>(), particles => Assert.True(particles.isPlaying));
+
+            // Once the drain has started, minutes spent off burn nothing, neither then nor once it is on again.
+            PlayerLoop.RunSeconds(12f, 0.1f);
+            float before = generator.GetFuel();
+            Assert.False(fuel.Interact(host.Player, false, true));
+            PlayerLoop.RunSeconds(300f, 0.1f);
+            Assert.Equal(before, generator.GetFuel());
+            Assert.False(fuel.Interact(host.Player, false, true));
+            Host.Frames(3f);
+            Assert.InRange(generator.GetFuel(), before - 3f / 60f, before);
         }
 
         [Fact]

@@ -754,6 +754,12 @@ namespace HomeBubble.Bubble
                 // A collapsed or switched-off bubble shrinks the generator's dome to almost nothing.
                 _shield.m_minShieldRadius = CollapsedRadius;
                 _shield.m_maxShieldRadius = CollapsedRadius;
+                if (_nview.IsOwner())
+                {
+                    // Time spent down burns nothing: the first drain after it only starts the count.
+                    zdo.Set(DrainTimeKey, 0L);
+                }
+
                 return;
             }
 
