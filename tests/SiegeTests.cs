@@ -43,7 +43,8 @@ namespace HomeBubble.Tests
         }
 
         [Theory]
-        [InlineData("startsiege 1", "startsiege: spawned 5 Mountains monsters in front of you; run into a bubble to start the siege.|startsiege: these prefabs were not found: Ulv, Fenring_Cultist")]
+        [InlineData("startsiege 1", "startsiege: spawned 8 Mountains monsters in front of you; run into a bubble to start the siege.")]
+        [InlineData("startsiege 5", "startsiege: spawned 0 Deep North monsters in front of you; run into a bubble to start the siege.|startsiege: these prefabs were not found: Greydwarf_Frozen, Skeleton_DeepNorth, JotunWarrior, JotunWitch, TrollFrost")]
         [InlineData("startsiege", Usage)]
         [InlineData("startsiege two", Usage)]
         [InlineData("startsiege 6", Usage)]
@@ -61,7 +62,7 @@ namespace HomeBubble.Tests
             global::Console.instance.TryRunCommand(line);
             Assert.Equal(expected.Split('|'), Terminal.Output.Skip(output));
             // Outside a bubble the pack stands 15 m ahead of the player.
-            Assert.Equal(line == "startsiege 1" ? 5 : 0, Pack().Count);
+            Assert.Equal(line == "startsiege 1" ? 8 : 0, Pack().Count);
             Assert.All(Pack(), monster => Assert.InRange(Vector3.Distance(monster.transform.position, new Vector3(0f, 0.5f, 15f)), 0f, 4f));
         }
     }

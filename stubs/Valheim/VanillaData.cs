@@ -189,7 +189,7 @@ internal static class VanillaData
         return weapon;
     }
 
-    /// <summary>The Plains pack in full, and some of the Mountains one.</summary>
+    /// <summary>The Mountains, Plains, Mistlands and Ashlands packs in full; the game has none of the Deep North ones.</summary>
     private static void Monsters()
     {
         GameObject arrow = Prefab("projectile_arrow", typeof(Projectile));
@@ -208,6 +208,16 @@ internal static class VanillaData
         Monster("Wolf", "$enemy_wolf", Character.Faction.MountainMonsters, bite);
         Monster("Fenring", "$enemy_fenring", Character.Faction.MountainMonsters, bite);
         Monster("StoneGolem", "$enemy_stonegolem", Character.Faction.MountainMonsters, slam);
+        Monster("Ulv", "$enemy_ulv", Character.Faction.MountainMonsters, bite);
+        Monster("Fenring_Cultist", "$enemy_fenringcultist", Character.Faction.MountainMonsters, bite);
+        Monster("Seeker", "$enemy_seeker", Character.Faction.MistlandsMonsters, bite);
+        Monster("Tick", "$enemy_tick", Character.Faction.MistlandsMonsters, bite);
+        Monster("SeekerBrute", "$enemy_seekerbrute", Character.Faction.MistlandsMonsters, slam);
+        Monster("Charred_Melee", "$enemy_charred_melee", Character.Faction.AshlandsMonsters, sword);
+        Monster("Charred_Archer", "$enemy_charred_archer", Character.Faction.AshlandsMonsters, bow);
+        Monster("Charred_Mage", "$enemy_charred_mage", Character.Faction.AshlandsMonsters, bow);
+        Monster("Asksvin", "$enemy_asksvin", Character.Faction.AshlandsMonsters, bite);
+        Monster("Morgen_NonSleeping", "$enemy_morgen", Character.Faction.AshlandsMonsters, club);
 
         GameObject player = Prefab("Player", typeof(ZNetView), typeof(Player));
         player.GetComponent<Player>().m_faction = Character.Faction.Players;
