@@ -187,6 +187,8 @@ namespace UnityEngine
                 child.gameObject.DestroyNow();
             }
 
+            // An object being destroyed must not wake as it leaves its parent.
+            _activeSelf = false;
             transform.SetParent(null, false);
             Live.Remove(this);
             foreach (Component component in Components.ToArray())

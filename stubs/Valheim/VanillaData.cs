@@ -44,16 +44,19 @@ internal static class VanillaData
 
     private static GameObject Prefab(string name, params Type[] components)
     {
-        var go = new GameObject(name, components);
+        var go = new GameObject(name);
         go.transform.SetParent(_root, false);
+        // Components are added under the inactive root, so no prefab wakes; only its copies do.
+        Array.ForEach(components, type => go.AddComponent(type));
         ZNetScene.instance.AddPrefab(go);
         return go;
     }
 
     private static GameObject Child(GameObject parent, string name, params Type[] components)
     {
-        var go = new GameObject(name, components);
+        var go = new GameObject(name);
         go.transform.SetParent(parent.transform, false);
+        Array.ForEach(components, type => go.AddComponent(type));
         return go;
     }
 
