@@ -44,10 +44,7 @@ internal static class VanillaData
 
     private static GameObject Prefab(string name, params Type[] components)
     {
-        var go = new GameObject(name);
-        go.transform.SetParent(_root, false);
-        // Components are added under the inactive root, so no prefab wakes; only its copies do.
-        Array.ForEach(components, type => go.AddComponent(type));
+        GameObject go = Child(_root.gameObject, name, components);
         ZNetScene.instance.AddPrefab(go);
         return go;
     }
@@ -56,6 +53,7 @@ internal static class VanillaData
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent.transform, false);
+        // Components are added under the inactive root, so no prefab or child of one wakes; only their copies do.
         Array.ForEach(components, type => go.AddComponent(type));
         return go;
     }
