@@ -182,13 +182,28 @@ namespace HomeBubble.Tests
 
             // Once the drain has started, minutes spent off burn nothing, neither then nor once it is on again.
             PlayerLoop.RunSeconds(12f, 0.1f);
-            float before = generator.GetFuel();
             Assert.False(fuel.Interact(host.Player, false, true));
+            Host.Frames(0.1f);
+            float before = generator.GetFuel();
             PlayerLoop.RunSeconds(300f, 0.1f);
             Assert.Equal(before, generator.GetFuel());
             Assert.False(fuel.Interact(host.Player, false, true));
             Host.Frames(3f);
             Assert.InRange(generator.GetFuel(), before - 3f / 60f, before);
+
+            // Switched on and off again every five seconds, it still burns the minute it was on.
+            Assert.False(fuel.Interact(host.Player, false, true));
+            Host.Frames(0.1f);
+            before = generator.GetFuel();
+            for (var i = 0; i < 12; i++)
+            {
+                Assert.False(fuel.Interact(host.Player, false, true));
+                PlayerLoop.RunSeconds(5f, 0.1f);
+                Assert.False(fuel.Interact(host.Player, false, true));
+                PlayerLoop.RunSeconds(5f, 0.1f);
+            }
+
+            Assert.Equal(before - 1f, generator.GetFuel(), 1);
         }
 
         [Fact]

@@ -756,8 +756,15 @@ namespace HomeBubble.Bubble
                 _shield.m_maxShieldRadius = CollapsedRadius;
                 if (_nview.IsOwner())
                 {
-                    // Time spent down burns nothing: the first drain after it only starts the count.
-                    zdo.Set(DrainTimeKey, 0L);
+                    // Time spent down burns nothing: the time worked since the last drain is burnt as
+                    // it goes down, and the first drain once it is up again only starts the count, at once.
+                    if (zdo.GetLong(DrainTimeKey, 0L) > 0L)
+                    {
+                        DrainFuel(zdo);
+                        zdo.Set(DrainTimeKey, 0L);
+                    }
+
+                    _drainTimer = DrainInterval;
                 }
 
                 return;
