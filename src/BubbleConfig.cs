@@ -15,7 +15,7 @@ namespace HomeBubble
         public static ConfigEntry<int> MaxFuel;
         public static ConfigEntry<bool> PauseTimers;
 
-        public static ConfigEntry<float> Visibility;
+        public static ConfigEntry<float> Distortion;
         public static ConfigEntry<string> Tint;
         public static ConfigEntry<float> TintOpacity;
 
@@ -56,9 +56,7 @@ namespace HomeBubble
                 new ConfigDescription("Food and the Rested effect don't wear off while you are inside a bubble that is up, so you can get ready and leave in your own time. (Synced with server)",
                     null, Synced()));
 
-            // The field is Visibility but the key is "Distortion". Renaming the key would orphan
-            // players' saved values.
-            Visibility = config.Bind("Look", "Distortion", 4f,
+            Distortion = config.Bind("Look", "Distortion", 4f,
                 new ConfigDescription("How strongly the bubble warps what you see through it.",
                     new AcceptableValueRange<float>(0.5f, 20f)));
             // A free string with no validation here. ParseTint falls back to the default colour

@@ -208,7 +208,7 @@ namespace HomeBubble.Prefabs
                     if (material.HasProperty("_RefractionIntensity"))
                     {
                         // Scales the trader's value. The default 4 makes it four times as strong.
-                        material.SetFloat("_RefractionIntensity", material.GetFloat("_RefractionIntensity") * BubbleConfig.Visibility.Value);
+                        material.SetFloat("_RefractionIntensity", material.GetFloat("_RefractionIntensity") * BubbleConfig.Distortion.Value);
                     }
                     materials[i] = material;
                 }
