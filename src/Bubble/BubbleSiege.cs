@@ -43,6 +43,7 @@ namespace HomeBubble.Bubble
         private const float StandTolerance = 0.5f;
         private const float MeleeHitDelay = 0.5f;
         private const float SweepInterval = 10f;
+        private const float MinAttackAngle = 10f;
         private static float _nextSweep;
 
         /// <summary>Treats the target as having been outside a bubble until a few seconds from now, so a chase can turn into a siege.</summary>
@@ -277,7 +278,7 @@ namespace HomeBubble.Bubble
             if (!character.InAttack() && !ai.IsTakingOff()
                 && Time.time - weapon.m_lastAttackTime > weapon.m_shared.m_aiAttackInterval
                 && character.GetTimeSinceLastAttack() >= ai.m_minAttackInterval
-                && ai.IsLookingAt(aim, Mathf.Max(weapon.m_shared.m_aiAttackMaxAngle, SweepInterval), false)
+                && ai.IsLookingAt(aim, Mathf.Max(weapon.m_shared.m_aiAttackMaxAngle, MinAttackAngle), false)
                 && character.StartAttack(null, false))
             {
                 ai.m_timeSinceAttacking = 0f;
