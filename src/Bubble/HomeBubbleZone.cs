@@ -74,7 +74,7 @@ namespace HomeBubble.Bubble
 
         private float _timer = DrainInterval;
         private float _drainTimer;
-        private readonly int[] _missChecks = new int[4];
+        private readonly int[] _missChecks = new int[StationKeys.Length];
         private bool _collapsed;
 
         private void Start()
@@ -189,7 +189,6 @@ namespace HomeBubble.Bubble
         // Drags the field's colours towards red and dims it as the fuel runs out.
         private void ApplyFuelLook(float fuel)
         {
-            var red = LowFuelColor;
             var opacity = Mathf.Lerp(LowFuelOpacity, 1f, fuel);
 
             for (var i = 0; i < _fieldMaterials.Length; i++)
@@ -198,7 +197,7 @@ namespace HomeBubble.Bubble
 
                 if (material.HasProperty("_Color"))
                 {
-                    var target = Color.Lerp(red, _fieldColors[i], fuel);
+                    var target = Color.Lerp(LowFuelColor, _fieldColors[i], fuel);
                     target.a = _fieldColors[i].a;
                     material.SetColor("_Color", target);
                 }
@@ -211,7 +210,7 @@ namespace HomeBubble.Bubble
 
             if (_shellMaterial != null)
             {
-                var target = Color.Lerp(red, _shellColor, fuel);
+                var target = Color.Lerp(LowFuelColor, _shellColor, fuel);
                 target.a = _shellColor.a * opacity;
                 _shellMaterial.color = target;
             }
@@ -447,12 +446,12 @@ namespace HomeBubble.Bubble
         // Burns fuel for the time passed since the last drain, by the configured minutes per bone.
         private void DrainFuel(ZDO zdo)
         {
-            var drain = BubbleConfig.MinutesPerBone.Value;
+            var minutesPerBone = BubbleConfig.MinutesPerBone.Value;
             var now = ZNet.instance.GetTime().Ticks;
             var last = zdo.GetLong(DrainTimeKey, 0L);
             zdo.Set(DrainTimeKey, now);
 
-            if (last <= 0 || drain <= 0f)
+            if (last <= 0 || minutesPerBone <= 0f)
             {
                 return;
             }
@@ -464,7 +463,7 @@ namespace HomeBubble.Bubble
             }
 
             var elapsed = new TimeSpan(now - last).TotalMinutes;
-            _shield.SetFuel(Mathf.Max(0f, fuel - (float)(elapsed / drain)));
+            _shield.SetFuel(Mathf.Max(0f, fuel - (float)(elapsed / minutesPerBone)));
         }
 
         // Asked once, when the bubble starts to work: the Workbench, the Forge, the
@@ -746,7 +745,7 @@ namespace HomeBubble.Bubble
             }
 
             IsOff = zdo.GetBool(OffKey, false);
-            _collapsed = IsCollapsed(out string stationLabels);
+            _collapsed = IsCollapsed(out _);
             WarnIfLowOnFuel(zdo);
 
             if (_collapsed || IsOff)
@@ -1095,8 +1094,8 @@ namespace HomeBubble.Bubble
 
                 // The plane through the circle where the two spheres meet, in the field's local space.
                 var normal = offset / distance;
-                var den = (distance * distance + radius * radius - otherRadius * otherRadius) / (2f * distance);
-                var onWorld = centre + normal * den;
+                var toPlane = (distance * distance + radius * radius - otherRadius * otherRadius) / (2f * distance);
+                var onWorld = centre + normal * toPlane;
                 var localNormal = _field.InverseTransformDirection(normal).normalized;
                 _cuts.Add(new Plane(localNormal, _field.InverseTransformPoint(onWorld)));
             }
