@@ -52,10 +52,7 @@ namespace HomeBubble.Patches
                 return;
             }
 
-            if (HandleBubble(__instance, monster, dt))
-            {
-                return;
-            }
+            HandleBubble(__instance, monster, dt);
         }
 
         private static bool HandleBubble(MonsterAI instance, Character monster, float dt)

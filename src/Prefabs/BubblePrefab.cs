@@ -179,8 +179,7 @@ namespace HomeBubble.Prefabs
         internal static Color ParseTint()
         {
             // The fallback is the same colour as the config default.
-            Color tint;
-            return ColorUtility.TryParseHtmlString(BubbleConfig.Tint.Value, out tint)
+            return ColorUtility.TryParseHtmlString(BubbleConfig.Tint.Value, out Color tint)
                 ? tint
                 : new Color(0.3f, 0.72f, 1f); // #4DB8FF
         }

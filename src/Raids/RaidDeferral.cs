@@ -126,10 +126,9 @@ namespace HomeBubble.Raids
                 return false;
             }
 
-            float clearSince;
             // A player first seen clear only starts the clock here. So even a player who was never
             // near a bubble waits the full DeferMinutes.
-            if (!NearBubbleUntil.TryGetValue(player, out clearSince))
+            if (!NearBubbleUntil.TryGetValue(player, out float clearSince))
             {
                 NearBubbleUntil[player] = now;
                 return false;
